@@ -96,9 +96,10 @@ internal static class Installer
 
                 // atalho: usa WScript.Shell via COM late binding
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                // Null when WScript.Shell is not registered; the shortcut step is then skipped
-                // without error.
-                var t = Type.GetTypeFromProgID("WScript.Shell");
+                // Null when WScript.Shell is not registered, and left null where the runtime has no
+                // COM (Mono throws NotImplementedException); the shortcut step is then skipped without error.
+                Type t = null;
+                try { t = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { }
                 if (t != null)
                 {
                     var shell = Activator.CreateInstance(t);
