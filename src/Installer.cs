@@ -72,7 +72,7 @@ internal static class Installer
                         string dest = Path.GetFullPath(Path.Combine(target, entry.FullName));
                         // Entries whose resolved path falls outside the target folder are skipped,
                         // so names holding ".." cannot write elsewhere.
-                        if (!dest.StartsWith(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
+                        if (!dest.StartsWith(Path.GetFullPath(target) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                             continue;
                         // Directory entries end in '/' and have an empty Name; they only create
                         // the folder.

@@ -98,4 +98,16 @@ public class InstallerTests : IDisposable
         File.WriteAllText(Data, "");
         Assert.Equal("", Run(Built, "Hantera", "Return"));
     }
+
+    [Fact]
+    public void UnpackWritesOnlyInsideTheTargetFolderAndReinstallOverwrites()
+    {
+        string exe = Compile("", "Hantera.exe", "../outside.txt", "../Hantera2/evil.txt", "sub/dir/a.txt", "empty/");
+        Assert.Equal("", Run(exe, "Hantera", "Tab Return"));
+        Assert.Equal(Started, Run(exe, "Hantera", "Return"));
+        Assert.Equal(new[] { "Hantera" }, Directory.GetFileSystemEntries(Data).Select(Path.GetFileName));
+        string target = Path.Combine(Data, "Hantera") + "/";
+        Assert.Equal(new[] { "Hantera.exe", "empty", "sub", "sub/dir", "sub/dir/a.txt" },
+            Directory.GetFileSystemEntries(target, "*", SearchOption.AllDirectories).Select(p => p.Substring(target.Length)).OrderBy(p => p, StringComparer.Ordinal));
+    }
 }
