@@ -103,14 +103,14 @@ internal static class Installer
                 if (t != null)
                 {
                     var shell = Activator.CreateInstance(t);
-                    var lnk = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod,
+                    var lnk = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod,
                         null, shell, new object[] { Path.Combine(desktop, title + ".lnk") });
                     var lt = lnk.GetType();
-                    lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null,
+                    lt.InvokeMember("TargetPath", BindingFlags.SetProperty, null,
                         lnk, new object[] { Path.Combine(target, exe) });
-                    lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null,
+                    lt.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null,
                         lnk, new object[] { target });
-                    lt.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, lnk, null);
+                    lt.InvokeMember("Save", BindingFlags.InvokeMethod, null, lnk, null);
                 }
             }
             catch (Exception ex) { error = ex; }
