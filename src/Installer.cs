@@ -20,13 +20,13 @@ internal static class Installer
         string folder = "Hantera";
         string exe = "Hantera.exe";
         var asm = Assembly.GetExecutingAssembly();
-        using (var c = asm.GetManifestResourceStream("config.txt"))
+        using (var config = asm.GetManifestResourceStream("config.txt"))
         {
-            if (c != null)
+            if (config != null)
             {
                 // Splitting on '\n' leaves a trailing '\r' on CRLF files; the Trim calls below
                 // remove it, and blank lines keep the defaults.
-                var lines = new StreamReader(c).ReadToEnd().Split('\n');
+                var lines = new StreamReader(config).ReadToEnd().Split('\n');
                 if (lines.Length > 0 && lines[0].Trim() != "") title = lines[0].Trim();
                 if (lines.Length > 1 && lines[1].Trim() != "") folder = lines[1].Trim();
                 if (lines.Length > 2 && lines[2].Trim() != "") exe = lines[2].Trim();
