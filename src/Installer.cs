@@ -118,7 +118,7 @@ internal static class Installer
         worker.ProgressChanged += (object s, ProgressChangedEventArgs e) =>
         {
             // Clamped because ProgressBar throws above its Maximum of 100.
-            bar.Value = Math.Min(100, e.ProgressPercentage);
+            bar.Value = Math.Min(bar.Maximum, e.ProgressPercentage);
             status.Text = e.UserState as string;
         };
         worker.RunWorkerCompleted += (object s, RunWorkerCompletedEventArgs e) => form.Close();
